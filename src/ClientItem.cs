@@ -1,0 +1,6 @@
+namespace PriveLix
+{
+    public class ClientItem
+    {
+    }
+}
