@@ -502,6 +502,7 @@ namespace PriveLix
                             // Starts the heartbeat clock, so the first Handup goes out three
                             // seconds after an idle queue.
                             mWaitTime = Environment.TickCount;
+                            mTime = Environment.TickCount;
                         }
                         else
                         {
@@ -1384,9 +1385,8 @@ namespace PriveLix
                             }
                         }
                         // Ten seconds with no parsed frame drops the link. The heartbeat every
-                        // three seconds keeps a live device inside this window. mTime starts at 0,
-                        // so the first pass after start-up already differs by more than ten
-                        // seconds, and a first reconnect follows unless TickCount is small.
+                        // three seconds keeps a live device inside this window. The watchdog starts
+                        // when the link opens, so a new link gets its full ten seconds.
                         if (Math.Abs(Environment.TickCount - mTime) > 10000)
                         {
                             if (this.mSocket != null)
