@@ -12,7 +12,7 @@ namespace PriveLix
         static void Main(string[] args)
         {
             DeviceInfo.Init();
-            MainBase mForm = new MainBase();
+            MainForm mForm = new MainForm();
             if (args.Length > 0)
             {
                 mForm.mIPAddress = args[0];
