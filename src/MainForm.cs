@@ -9,7 +9,6 @@ namespace PriveLix
     /// </summary>
     public class MainForm : MainBase
     {
-        private List<S7ModbusItem> mItems = new List<S7ModbusItem>();
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Timer timerPoll;
         private System.Windows.Forms.ListBox listBoxItems;
@@ -148,10 +147,10 @@ namespace PriveLix
                 this.textBoxDeviceType.Text = config.Device_Type.ToString("X4");
                 this.textBoxDeviceDesc.Text = config.Device_Desc;
                 // 映射条目紧跟在第一个512字节块之后
-                this.mItems = new List<S7ModbusItem>();
-                S7ModbusItem.FromArray(this.mConfigBytes, 512, ref this.mItems);
+                List<S7ModbusItem> mItems = new List<S7ModbusItem>();
+                S7ModbusItem.FromArray(this.mConfigBytes, 512, ref mItems);
                 this.listBoxItems.Items.Clear();
-                foreach (S7ModbusItem item in this.mItems)
+                foreach (S7ModbusItem item in mItems)
                 {
                     this.listBoxItems.Items.Add(item.GetS7() + item.GetDiretction() + item.GetModbus());
                 }

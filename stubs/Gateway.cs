@@ -20,9 +20,9 @@ namespace PriveLix
         public uint mTcpRespose = 0;
         public int mLinks = 0;
         public string mDeviceName = "GW-SIM";
-        public object mLock = new object();
 
         private const int TAG_COUNT = 4;
+        private object mLock = new object();
         private string mAddress;
         private TcpListener mListener;
         private List<Socket> mClients = new List<Socket>();
