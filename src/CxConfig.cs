@@ -59,7 +59,7 @@ namespace PriveLix
         /// <summary>
         /// X2 数据位的长度
         /// </summary>
-        public byte X2_data = 8;
+        public byte X2_data = 1;
         /// <summary>
         /// X2 奇偶校验 0 - None，1 - Even，2 - Odd
         /// </summary>

@@ -452,8 +452,8 @@ namespace PriveLix
                             bool mOk = false;
                             ushort mPort = 10000;
                             IPEndPoint mLocalIPEndPoint = null;
-                            // Tries local ports upward from 10000 until Bind succeeds. If every
-                            // port fails, the ushort wraps past 65535 and this loop never ends.
+                            // Tries local ports upward from 10000 until Bind succeeds. A malformed
+                            // address, or one not on this machine, goes to the outer catch.
                             while (!mOk)
                             {
                                 try
@@ -462,9 +462,9 @@ namespace PriveLix
                                     this.mSocket.Bind(mLocalIPEndPoint);
                                     mOk = true;
                                 }
-                                catch
+                                catch (SocketException ex)
                                 {
-
+                                    if (ex.SocketErrorCode == SocketError.AddressNotAvailable) throw;
                                 }
                             }
                         }

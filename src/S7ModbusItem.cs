@@ -66,7 +66,7 @@ namespace PriveLix
             REG_W_CODE =   0xb4,
             REG_SW_CODE =   0xb5,
             REG_TN_CODE =   0xc2,
-            REG_SN_CODE =   0xc6,
+            REG_SN_CODE =   0xc8,
             REG_CN_CODE =   0xc5,
             REG_Z_CODE =   0xcc,
             REG_R_CODE =   0xaf,

@@ -106,6 +106,32 @@ namespace PriveLix.Tests
         }
 
         [Test]
+        public void LocalAddressNotOnThisMachineIsLoggedAndTheWindowCloses()
+        {
+            foreach (string mLocal in new string[] { "127.0.0.x", "192.0.2.1" })
+            {
+                this.mForm = new MainForm();
+                this.mForm.mIPAddress = "127.0.0.1";
+                this.mForm.mLocalIPAddress = mLocal;
+                this.mForm.Show();
+                int mStart = Environment.TickCount;
+                while (this.Count("断开") == 0 && Environment.TickCount - mStart < 10000)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+                if (this.Count("断开") == 0)
+                {
+                    // Close would wait forever on a worker stuck binding, so the window is left.
+                    this.mForm = null;
+                    Assert.Fail("the link never gave up the local address");
+                }
+                Assert.AreEqual(0, this.Count("正在连接"));
+                this.mForm.Close();
+            }
+        }
+
+        [Test]
         public void ReadConfigWithMapTableAndEntries()
         {
             this.Open();
@@ -160,6 +186,7 @@ namespace PriveLix.Tests
             this.Click("buttonDiacrisis");
             WaitFor(() => this.Result().Contains("TCP请求:40000000"));
             StringAssert.Contains("PLC类型:S7-300", this.Result());
+            StringAssert.Contains("X2:自适应1 9600,8,", this.Result());
         }
 
         [Test]
