@@ -123,7 +123,6 @@ namespace PriveLix
             // Convert.ToString accepts only bases 2, 8, 10 and 16. The base tables hold only 8, 10
             // and 16.
             int baseval = YASKAWA_REG_BASE[S7Reg];
-            byte mbbits = MODBUS_REG_BITS[ModbusReg];
             // Bit areas are labelled as word.bit with 16 bits per word. With S7Addr 35, S7Count 10
             // and base 16, the label is "[2.3] - [2.12]". Only the word part is converted to the
             // area's base; the bit part stays decimal.
@@ -134,9 +133,7 @@ namespace PriveLix
         }
         public void CalcYASKAWACount()
         {
-            string name = YASKAWA_REG_NAME[S7Reg];
             int bits = YASKAWA_REG_BITS[S7Reg];
-            int baseval = YASKAWA_REG_BASE[S7Reg];
             int mbbits = MODBUS_REG_BITS[ModbusReg];
             // This derives the controller element count from the Modbus count and the bit width of
             // each side. From 1-bit Modbus into a 16-bit area, the count rounds up to whole words,
@@ -155,16 +152,12 @@ namespace PriveLix
         public string GetMELSlave()
         {
             string name = MEL_REG_NAME[S7Reg];
-            int bits = MEL_REG_BITS[S7Reg];
             int baseval = MEL_REG_BASE[S7Reg];
-            byte mbbits = MODBUS_REG_BITS[ModbusReg];
             return string.Format("{0}{1} - {2}{3}", name, Convert.ToString(S7Addr, baseval), name, Convert.ToString((S7Addr + S7Count - 1), baseval));
         }
         public void CalcMELCount()
         {
-            string name = MEL_REG_NAME[S7Reg];
             int bits = MEL_REG_BITS[S7Reg];
-            int baseval = MEL_REG_BASE[S7Reg];
             int mbbits = MODBUS_REG_BITS[ModbusReg];
             if (bits == 16 && mbbits == 16)
                 S7Count = ModbusCount;
@@ -178,16 +171,12 @@ namespace PriveLix
         public string GetMELQNSlave()
         {
             string name = MELQN_REG_NAME[S7Reg];
-            int bits = MELQN_REG_BITS[S7Reg];
             int baseval = MELQN_REG_BASE[S7Reg];
-            byte mbbits = MODBUS_REG_BITS[ModbusReg];
             return string.Format("{0}{1} - {2}{3}", name, Convert.ToString(S7Addr, baseval), name, Convert.ToString((S7Addr + S7Count - 1), baseval));
         }
         public void CalcMELQNCount()
         {
-            string name = MELQN_REG_NAME[S7Reg];
             int bits = MELQN_REG_BITS[S7Reg];
-            int baseval = MELQN_REG_BASE[S7Reg];
             int mbbits = MODBUS_REG_BITS[ModbusReg];
             if (bits == 16 && mbbits == 16)
                 S7Count = ModbusCount;
