@@ -692,14 +692,12 @@ namespace PriveLix
             // version.
             if (device.mDeviceType != "0000")
             {
-                device.SerialNumber = "";
                 // The serial here is three bytes, big-endian, from 22 to 24, padded to six digits,
-                // e.g. 00 30 39 gives "012345"... rather 0x003039 = 12345, shown as "012345".
-                device.SerialNumber += ((UInt32)(dataRecv[24] | dataRecv[23] << 8 | dataRecv[22] << 16)).ToString("D6");
+                // e.g. 00 30 39 is 0x003039 = 12345, shown as "012345".
+                device.SerialNumber = (dataRecv[24] | dataRecv[23] << 8 | dataRecv[22] << 16).ToString("D6");
 
-                device.VersionString = "";
                 // Version parts are not in byte order: 36 comes first, then 33, 34 and 35.
-                device.VersionString += dataRecv[36].ToString();
+                device.VersionString = dataRecv[36].ToString();
                 device.VersionString += ".";
                 device.VersionString += dataRecv[33].ToString();
                 device.VersionString += ".";
@@ -777,7 +775,7 @@ namespace PriveLix
             // MAC is printed as six hex pairs joined by '-'.
             device.mMACAddr = BitConverter.ToString(dataRecv, 19, 6);
             // A zero at offset 0x7E (126) means true.
-            device.IsSame = dataRecv[0x7e]==0?true:false;
+            device.IsSame = dataRecv[0x7e] == 0;
             return device;
 
         }

@@ -430,7 +430,7 @@ namespace PriveLix
         private void Run()
         {
             this.mRun = true;
-            MainBase.DeviceCmd mDeviceCmd = DeviceCmd.None;
+            DeviceCmd mDeviceCmd = DeviceCmd.None;
             bool mWait = false;
             int mTime = 0;
             int mWaitTime = 0;
@@ -1093,7 +1093,7 @@ namespace PriveLix
                                                             if (this.mBufferRecv[517] == 0xdc &&
                                                                 this.mBufferRecv[518] == 0xcd)
                                                             {
-                                                                this.mConfigBytesReadLen = (ushort)(this.mBufferRecv[519] + (this.mBufferRecv[520] << 8));
+                                                                this.mConfigBytesReadLen = this.mBufferRecv[519] + (this.mBufferRecv[520] << 8);
                                                             }
                                                             else
                                                             {
@@ -1174,7 +1174,7 @@ namespace PriveLix
                                                             {
                                                                 if (this.mReadMapConfig[i] != 206 &&//0xCE
                                                                     this.mReadMapConfig[i] != 231 &&//0xE7
-                                                                    ((int)this.mReadMapConfig[i] & 240) != 160)
+                                                                    (this.mReadMapConfig[i] & 240) != 160)
                                                                 {
                                                                     this.mReadMapConfigLen = i;
                                                                     this.mReadMapConfigCompleted = true;
@@ -1316,7 +1316,7 @@ namespace PriveLix
                                                                 this.mTagReadData[2] == 0xEE &&
                                                                 this.mTagReadData[3] == 0xEE)
                                                             {
-                                                                this.mTagReadBytes = (ushort)(this.mTagReadData[4] + (this.mTagReadData[5] << 8));
+                                                                this.mTagReadBytes = this.mTagReadData[4] + (this.mTagReadData[5] << 8);
                                                             }
                                                             else
                                                             {
