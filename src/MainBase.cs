@@ -65,7 +65,7 @@ namespace PriveLix
         public int mConfigBytesLen = 512;
         public byte[] mConfigBytes = new byte[64 * 512];
         public int mConfigBytesReadLen = 512;
-        public byte[] mTagReadData = new byte[64 * 512];
+        public byte[] mTagReadData = new byte[MEM_RUN_MAX_SIZE];
         public byte[] mDeviceInfo = new byte[128];
         public byte[] mDiacrisisInfo = new byte[522];
         public byte[] mDiacrisisModbusS7Info = new byte[522];
@@ -75,7 +75,7 @@ namespace PriveLix
         protected List<string> mMessage = new List<string>();
         protected object mMessageLock = new object();
         private byte[] mBufferSend = new byte[1024];
-        private byte[] mBufferRecv = new byte[1024];
+        private byte[] mBufferRecv = new byte[StateObject.BUFFER_SIZE];
         private System.ComponentModel.IContainer components;
 
         public bool IsReadConfig
