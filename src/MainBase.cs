@@ -21,7 +21,7 @@ namespace PriveLix
             WriteConfig,
             Diacrisis,
             Reset,
-            ReadGernal,
+            ReadGeneral,
             DiacrisisReset,
             DiacrisisModbusS7,
             ReadTags,
@@ -94,11 +94,11 @@ namespace PriveLix
             }
         }
 
-        public bool IsReadGernal
+        public bool IsReadGeneral
         {
             get
             {
-                return this.mReadGernal;
+                return this.mReadGeneral;
             }
         }
 
@@ -206,7 +206,7 @@ namespace PriveLix
             {
                 this.mWriteConfig = false;
                 this.mReadConfig = false;
-                this.mReadGernal = false;
+                this.mReadGeneral = false;
                 this.mCmdList.Add(DeviceCmd.Reset);
             }
         }
@@ -286,7 +286,7 @@ namespace PriveLix
         private bool mGetDiacrisisNew = false;
         private bool mReadConfig = false;
         private bool mWriteConfig = false;
-        private bool mReadGernal = false;
+        private bool mReadGeneral = false;
         public WriteConfigEvent WriteConfigComplete;
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace PriveLix
             }
         }
 
-        protected void GetGeranlInfo()
+        protected void GetGeneralInfo()
         {
             if (this.mDeviceStatus == DeviceStatus.Close)
             {
@@ -318,8 +318,8 @@ namespace PriveLix
             }
             lock (this.mLockCmdList)
             {
-                this.mReadGernal = false;
-                this.mCmdList.Add(DeviceCmd.ReadGernal);
+                this.mReadGeneral = false;
+                this.mCmdList.Add(DeviceCmd.ReadGeneral);
             }
         }
 
@@ -327,7 +327,7 @@ namespace PriveLix
         /// Restarts the config read from offset 0. The map-table read runs only when
         /// mReadMapConfigCompleted has been cleared elsewhere.
         /// </summary>
-        protected void GetGonfig()
+        protected void GetConfig()
         {
             if (this.mDeviceStatus == DeviceStatus.Close)
             {
@@ -356,7 +356,7 @@ namespace PriveLix
         }
 
 
-        private void AsyncCallback(IAsyncResult ar)
+        private void ReceiveCallback(IAsyncResult ar)
         {
             StateObject state = (StateObject)ar.AsyncState;
             Socket client = state.workSocket;
@@ -399,7 +399,7 @@ namespace PriveLix
                 obj.workSocket = client;
                 try
                 {
-                    client.BeginReceive(obj.buffer, 0, obj.buffer.Length, 0, new AsyncCallback(this.AsyncCallback), obj);
+                    client.BeginReceive(obj.buffer, 0, obj.buffer.Length, 0, new AsyncCallback(this.ReceiveCallback), obj);
                 }
                 catch
                 {
@@ -480,7 +480,7 @@ namespace PriveLix
                             this.mDeviceStatus = DeviceStatus.Connected;
                             StateObject obj = new StateObject();
                             obj.workSocket = this.mSocket;
-                            this.mSocket.BeginReceive(obj.buffer, 0, obj.buffer.Length, 0, new AsyncCallback(this.AsyncCallback), obj);
+                            this.mSocket.BeginReceive(obj.buffer, 0, obj.buffer.Length, 0, new AsyncCallback(this.ReceiveCallback), obj);
                             mWait = false;
                             lock (this.mLockCmdList)
                             {
@@ -488,9 +488,9 @@ namespace PriveLix
                                 // general info and config are queued again unless both are already
                                 // known.
                                 this.mCmdList.Clear();
-                                if (!this.mReadGernal)
+                                if (!this.mReadGeneral)
                                 {
-                                    this.mCmdList.Add(DeviceCmd.ReadGernal);
+                                    this.mCmdList.Add(DeviceCmd.ReadGeneral);
                                 }
                                 if (!this.mReadConfig)
                                 {
@@ -533,9 +533,9 @@ namespace PriveLix
                     else
                     {
                         // Open means both device info and config have been read at least once on
-                        // this link. Reset, GetGonfig and GetGeranlInfo clear those flags, but a
+                        // this link. Reset, GetConfig and GetGeneralInfo clear those flags, but a
                         // state already Open is not set back by this check.
-                        if (this.mReadConfig && this.mReadGernal
+                        if (this.mReadConfig && this.mReadGeneral
                             && this.mDeviceStatus != DeviceStatus.Open)
                         {
                             this.mDeviceStatus = DeviceStatus.Open;
@@ -560,9 +560,9 @@ namespace PriveLix
                                     // With an empty queue, the loop keeps asking for general info
                                     // and then config until both flags are set. Only after that
                                     // does it send the heartbeat.
-                                    if (!this.mReadGernal)
+                                    if (!this.mReadGeneral)
                                     {
-                                        this.mCmdList.Add(DeviceCmd.ReadGernal);
+                                        this.mCmdList.Add(DeviceCmd.ReadGeneral);
                                     }
                                     else
                                     {
@@ -622,7 +622,7 @@ namespace PriveLix
                             }
                             switch (mDeviceCmd)
                             {
-                                case DeviceCmd.ReadGernal:
+                                case DeviceCmd.ReadGeneral:
                                 {
                                     // Request frame is 0x02, a 16-bit little-endian total length
                                     // (0x0010 = 16), a two-byte command code, six parameter bytes,
@@ -878,7 +878,7 @@ namespace PriveLix
                                 }
                                 case DeviceCmd.ReadTags:
                                 {
-                                    ushort bytesread = 0x200;
+                                    ushort mBufferSendLen = 0x200;
                                     this.mBufferSend[0] = 0x02;
                                     this.mBufferSend[1] = 0x10;
                                     this.mBufferSend[2] = 0x00;
@@ -886,8 +886,8 @@ namespace PriveLix
                                     this.mBufferSend[4] = 0x34;
                                     this.mBufferSend[5] = (byte)this.mTagReadOffset;
                                     this.mBufferSend[6] = (byte)(this.mTagReadOffset >> 8);
-                                    this.mBufferSend[7] = (byte)bytesread;
-                                    this.mBufferSend[8] = (byte)(bytesread >> 8);
+                                    this.mBufferSend[7] = (byte)mBufferSendLen;
+                                    this.mBufferSend[8] = (byte)(mBufferSendLen >> 8);
                                     this.mBufferSend[9] = 0x00;
                                     this.mBufferSend[10] = 0x00;
                                     this.mBufferSend[11] = 0x00;
@@ -978,7 +978,7 @@ namespace PriveLix
                                     {
                                         switch (mDeviceCmd)
                                         {
-                                            case DeviceCmd.ReadGernal:
+                                            case DeviceCmd.ReadGeneral:
                                                 {
                                                     // A short frame leaves mWait set, so the command
                                                     // ends only by timeout. The same applies to the
@@ -998,7 +998,7 @@ namespace PriveLix
                                                         Array.Copy(this.mBufferRecv, 0, this.mDeviceInfo, 0, mPacketLen);
                                                         this.SendMessage("读取信息完成");
                                                         this.mDeviceInfoNew = true;
-                                                        this.mReadGernal = true;
+                                                        this.mReadGeneral = true;
                                                     }
                                                     mWait = false;
                                                     mDeviceCmd = DeviceCmd.None;
@@ -1068,20 +1068,20 @@ namespace PriveLix
                                                         // Each reply echoes the block offset in bytes 5 and
                                                         // 6 and the data length in bytes 7 and 8, with the
                                                         // data starting at byte 9.
-                                                        ushort bytesread = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
+                                                        ushort mPacketOffset = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
                                                         ushort mPacketInfoLen = (ushort)(this.mBufferRecv[7] | (this.mBufferRecv[8] << 8));
                                                         // A reply whose declared data does not fit in the
                                                         // frame or in mConfigBytes is ignored. The wait
                                                         // still ends, and the next pass asks for the same
                                                         // block again.
                                                         if (mPacketInfoLen + 10 > mPacketLen ||
-                                                            bytesread + mPacketInfoLen > this.mConfigBytes.Length)
+                                                            mPacketOffset + mPacketInfoLen > this.mConfigBytes.Length)
                                                         {
                                                             mWait = false;
                                                             mDeviceCmd = DeviceCmd.None;
                                                             break;
                                                         }
-                                                        if (bytesread == 0)
+                                                        if (mPacketOffset == 0)
                                                         {
                                                             // In block 0, the two marker bytes at frame
                                                             // positions 517 and 518 (data offsets 508 and 509)
@@ -1113,7 +1113,7 @@ namespace PriveLix
                                                             Array.Copy(this.mBufferRecv,
                                                                 9,
                                                                 this.mConfigBytes,
-                                                                bytesread,
+                                                                mPacketOffset,
                                                                 mPacketInfoLen);
                                                             this.SendMessage("读取配置完成");
                                                             this.mReadConfig = true;
@@ -1121,12 +1121,12 @@ namespace PriveLix
                                                         }
                                                         else if (mPacketInfoLen == 512 &&
                                                             mPacketLen == mPacketInfoLen + 10 &&
-                                                            bytesread + mPacketInfoLen >= this.mConfigBytesReadLen)
+                                                            mPacketOffset + mPacketInfoLen >= this.mConfigBytesReadLen)
                                                         {
                                                             Array.Copy(this.mBufferRecv,
                                                                 9,
                                                                 this.mConfigBytes,
-                                                                bytesread,
+                                                                mPacketOffset,
                                                                 mPacketInfoLen);
                                                             this.SendMessage("读取配置完成");
                                                             this.mReadConfig = true;
@@ -1134,18 +1134,18 @@ namespace PriveLix
                                                         }
                                                         else
                                                         {
-                                                            this.SendMessage("读取配置偏移" + bytesread.ToString());
+                                                            this.SendMessage("读取配置偏移" + mPacketOffset.ToString());
                                                             Array.Copy(this.mBufferRecv,
                                                                 9,
                                                                 this.mConfigBytes,
-                                                                bytesread,
+                                                                mPacketOffset,
                                                                 mPacketInfoLen);
                                                         }
 
                                                         // The read position moves on only when the reply is
                                                         // for the block just requested, so a stray reply
                                                         // cannot skip a block.
-                                                        if (this.mConfigBytesReadOffset == bytesread)
+                                                        if (this.mConfigBytesReadOffset == mPacketOffset)
                                                         {
                                                             this.mConfigBytesReadOffset += 0x200;
                                                         }
@@ -1153,24 +1153,24 @@ namespace PriveLix
                                                     else if (this.mBufferRecv[3] == 0x34 &&
                                                         this.mBufferRecv[4] == 0x30)
                                                     {
-                                                        ushort bytesread = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
+                                                        ushort mPacketOffset = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
                                                         ushort mPacketInfoLen = (ushort)(this.mBufferRecv[7] | (this.mBufferRecv[8] << 8));
                                                         if (mPacketInfoLen == 512 &&
                                                             mPacketLen == mPacketInfoLen + 10 &&
-                                                            bytesread == this.mReadMapConfigOffset &&
-                                                            bytesread + mPacketInfoLen <= this.mReadMapConfig.Length)
+                                                            mPacketOffset == this.mReadMapConfigOffset &&
+                                                            mPacketOffset + mPacketInfoLen <= this.mReadMapConfig.Length)
                                                         {
                                                             Array.Copy(this.mBufferRecv,
                                                                 9,
                                                                 this.mReadMapConfig,
-                                                                bytesread,
+                                                                mPacketOffset,
                                                                 mPacketInfoLen);
                                                             // The map table is a run of 8-byte entries. The
                                                             // first entry whose lead byte is not 0xCE, 0xE7 or
                                                             // 0xAx marks its end, and its offset becomes
                                                             // mReadMapConfigLen. If all 64 entries in a block
                                                             // are valid, the next block is fetched.
-                                                            for (int i = bytesread; i < bytesread + mPacketInfoLen; i += 8)
+                                                            for (int i = mPacketOffset; i < mPacketOffset + mPacketInfoLen; i += 8)
                                                             {
                                                                 if (this.mReadMapConfig[i] != 206 &&//0xCE
                                                                     this.mReadMapConfig[i] != 231 &&//0xE7
@@ -1185,7 +1185,7 @@ namespace PriveLix
                                                             if (this.mReadMapConfigCompleted)
                                                             {
                                                                 this.SendMessage("读取映射配置完成" +
-                                                                    bytesread.ToString());
+                                                                    mPacketOffset.ToString());
                                                                 // Once the map table is read, the plain config is
                                                                 // read again from offset 0.
                                                                 lock (this.mLockCmdList)
@@ -1198,7 +1198,7 @@ namespace PriveLix
                                                             else
                                                             {
                                                                 this.SendMessage("读取映射配置,偏移" +
-                                                                    bytesread.ToString());
+                                                                    mPacketOffset.ToString());
                                                             }
                                                         }
                                                     }
@@ -1214,9 +1214,9 @@ namespace PriveLix
                                                     }
                                                     if (this.mBufferRecv[3] == 0x34 && this.mBufferRecv[4] == 0x31)
                                                     {
-                                                        ushort bytesread = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
+                                                        ushort mPacketOffset = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
                                                         ushort mPacketInfoLen = (ushort)(this.mBufferRecv[7] | (this.mBufferRecv[8] << 8));
-                                                        if (mPacketInfoLen == 512 && bytesread == this.mMapConfigOffset)
+                                                        if (mPacketInfoLen == 512 && mPacketOffset == this.mMapConfigOffset)
                                                         {
                                                             this.mMapConfigOffset += 512;
                                                             // After the last map block is acknowledged,
@@ -1234,9 +1234,9 @@ namespace PriveLix
                                                     }
                                                     else if (this.mBufferRecv[3] == 0x32 && this.mBufferRecv[4] == 0x31)
                                                     {
-                                                        ushort bytesread = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
+                                                        ushort mPacketOffset = (ushort)(this.mBufferRecv[5] | (this.mBufferRecv[6] << 8));
                                                         ushort mPacketInfoLen = (ushort)(this.mBufferRecv[7] | (this.mBufferRecv[8] << 8));
-                                                        if (mPacketInfoLen == 512 && bytesread == this.mConfigBytesOffset)
+                                                        if (mPacketInfoLen == 512 && mPacketOffset == this.mConfigBytesOffset)
                                                         {
                                                             // The config write is complete when this
                                                             // acknowledged block reaches mConfigBytesLen. The
@@ -1376,7 +1376,7 @@ namespace PriveLix
                                 {
                                     this.SendMessage("设备:[" + this.mIPAddress + "]写配置文件超时");
                                 }
-                                if (mDeviceCmd == DeviceCmd.ReadGernal)
+                                if (mDeviceCmd == DeviceCmd.ReadGeneral)
                                 {
                                     this.SendMessage("设备:[" + this.mIPAddress + "]读取设备信息超时");
                                 }

@@ -53,13 +53,13 @@ namespace PriveLix
 
         private void buttonReadInfo_Click(object sender, EventArgs e)
         {
-            this.GetGeranlInfo();
+            this.GetGeneralInfo();
         }
 
         private void buttonReadConfig_Click(object sender, EventArgs e)
         {
             this.mReadMapConfigCompleted = false;
-            this.GetGonfig();
+            this.GetConfig();
         }
 
         private void buttonWriteConfig_Click(object sender, EventArgs e)
