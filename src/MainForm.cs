@@ -152,7 +152,7 @@ namespace PriveLix
                 this.listBoxItems.Items.Clear();
                 foreach (S7ModbusItem item in mItems)
                 {
-                    this.listBoxItems.Items.Add(item.GetS7() + item.GetDiretction() + item.GetModbus());
+                    this.listBoxItems.Items.Add(item.GetS7() + item.GetDirection() + item.GetModbus());
                 }
             }
             if (this.GetDiacrisisFlag)

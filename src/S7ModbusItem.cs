@@ -7,7 +7,7 @@ namespace PriveLix
     {
         public byte S7Id = 0x02;
         public byte S7Reg;        // 0x00=DB 0x01=M 0x02=I 0x03=Q
-        public byte S7BitOffet = 0xff;
+        public byte S7BitOffset = 0xff;
         public ushort S7RegNum = 1;
         public uint S7Addr;     // 偏移的地址
         public ushort S7Count = 2;
@@ -92,11 +92,11 @@ namespace PriveLix
         /// <summary>
         /// This copies the mapping and state fields. ModbusId2 and IsEdit are not copied.
         /// </summary>
-        public void CopyForm(S7ModbusItem src)
+        public void CopyFrom(S7ModbusItem src)
         {
             this.S7Id = src.S7Id;
             this.S7Reg = src.S7Reg;
-            this.S7BitOffet = src.S7BitOffet;
+            this.S7BitOffset = src.S7BitOffset;
             this.S7RegNum = src.S7RegNum;
             this.S7Addr = src.S7Addr;
             this.S7Count = src.S7Count;
@@ -194,9 +194,9 @@ namespace PriveLix
             if (S7Reg == 0) // DB, DBW, DBB
             {
                 // An offset of 8 or more means the entry covers a range of bytes or words. An
-                // offset of 0 to 7 addresses the single bit S7Addr.S7BitOffet, and the count is
+                // offset of 0 to 7 addresses the single bit S7Addr.S7BitOffset, and the count is
                 // not shown.
-                if (S7BitOffet >= 8)
+                if (S7BitOffset >= 8)
                 {
                     // Register-type Modbus areas (2 and 3) are shown as words, and bit-type areas
                     // as bytes starting at bit 0.
@@ -206,7 +206,7 @@ namespace PriveLix
                         return string.Format("DB{0}.DBB{1}.0 - DBB{2}.0", S7RegNum, S7Addr, S7Addr + S7Count - 1);
                 }
                 else
-                    return string.Format("DB{0}.DBB{1}.{2}", S7RegNum, S7Addr, S7BitOffet);
+                    return string.Format("DB{0}.DBB{1}.{2}", S7RegNum, S7Addr, S7BitOffset);
             }
             string sreg = "";
             if (S7Reg == 1)
@@ -225,7 +225,7 @@ namespace PriveLix
                 else sreg = "Q";
             }
             else return "";
-            if (S7BitOffet >= 8)
+            if (S7BitOffset >= 8)
             {
                 if (ModbusReg == 2 || ModbusReg == 3)
                     return string.Format("{0}{1} - {2}", sreg, S7Addr, S7Addr + S7Count - 1);
@@ -233,7 +233,7 @@ namespace PriveLix
                     return string.Format("{0}{1}.0 - {2}.{3}", sreg, S7Addr, S7Addr + S7Count - 1, (ModbusCount - 1) % 8);
             }
             else
-                return string.Format("{0}{1}.{2}", sreg, S7Addr, S7BitOffet);
+                return string.Format("{0}{1}.{2}", sreg, S7Addr, S7BitOffset);
 
         }
 
@@ -242,12 +242,12 @@ namespace PriveLix
         {
             if (S7Reg == 0) // DB, DBW, DBB
             {
-                if (S7BitOffet >= 8)
+                if (S7BitOffset >= 8)
                 {
                     return string.Format("ID:{0} DB{1}.DBB{2} - DBB{3}", S7Id, S7RegNum, S7Addr, S7Addr + S7Count - 1);
                 }
                 else
-                    return string.Format("ID:{0} DB{1}.DBB{2}.{3}", S7Id, S7RegNum, S7Addr, S7BitOffet);
+                    return string.Format("ID:{0} DB{1}.DBB{2}.{3}", S7Id, S7RegNum, S7Addr, S7BitOffset);
             }
             string sreg = "";
             // This view always shows the controller side as bytes, whatever the Modbus area.
@@ -255,14 +255,14 @@ namespace PriveLix
             else if (S7Reg == 2) sreg = "IB";
             else if (S7Reg == 3) sreg = "QB";
             else return "";
-            if (S7BitOffet >= 8)
+            if (S7BitOffset >= 8)
             {
                 return string.Format("ID:{0} {1}{2} - {3}", S7Id, sreg, S7Addr, S7Addr + S7Count - 1);
             }
             else
-                return string.Format("ID:{0} {1}{2}.{3}", S7Id, sreg, S7Addr, S7BitOffet);
+                return string.Format("ID:{0} {1}{2}.{3}", S7Id, sreg, S7Addr, S7BitOffset);
         }
-        public string GetDiretction()
+        public string GetDirection()
         {
             // A ModbusToS7 value of 1 is shown as "<<". Every other value is shown as ">>".
             if (ModbusToS7 == 1)
@@ -351,8 +351,8 @@ namespace PriveLix
                 data[pos + 16] = list[i].ModbusToS7;
                 // Any bit offset of 8 or more is normalised to 0xff in the entry itself before it
                 // is written. 0xff is the one "whole bytes or words" marker the reader gets back.
-                if (list[i].S7BitOffet >= 8) list[i].S7BitOffet = 0xff;
-                data[pos + 17] = list[i].S7BitOffet;
+                if (list[i].S7BitOffset >= 8) list[i].S7BitOffset = 0xff;
+                data[pos + 17] = list[i].S7BitOffset;
                 data[pos + 18] = list[i].Mode;
                 if (list[i].StateEnable == 1)
                 {
@@ -400,7 +400,7 @@ namespace PriveLix
                 item.ModbusStart = (ushort)(data[pos + 12] | (data[pos + 13] << 8));
                 item.ModbusCount = (ushort)(data[pos + 14] | (data[pos + 15] << 8));
                 item.ModbusToS7 = data[pos + 16];
-                item.S7BitOffet = data[pos + 17];
+                item.S7BitOffset = data[pos + 17];
                 item.Mode = data[pos + 18];
                 // The state record's byte 1 (the S7Id copy) is not read back. The item keeps the
                 // S7Id from the main record.
@@ -472,7 +472,7 @@ namespace PriveLix
                 item.ModbusStart = (ushort)(data[pos + 12] | (data[pos + 13] << 8));
                 item.ModbusCount = (ushort)(data[pos + 14] | (data[pos + 15] << 8));
                 item.ModbusToS7 = 0;
-                item.S7BitOffet = 0xff;
+                item.S7BitOffset = 0xff;
                 item.Mode = 0;
                 pos += 20;
                 list.Add(item);

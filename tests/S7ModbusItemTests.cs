@@ -11,7 +11,7 @@ namespace PriveLix.Tests
         {
             S7ModbusItem item = new S7ModbusItem();
             item.S7Reg = reg;
-            item.S7BitOffet = bit;
+            item.S7BitOffset = bit;
             item.ModbusReg = modbusReg;
             item.S7RegNum = 5;
             item.S7Addr = 10;
@@ -130,14 +130,14 @@ namespace PriveLix.Tests
             byte[] data = new byte[128];
             Assert.AreEqual(68, S7ModbusItem.ToArray(data, 8, list));
             Assert.AreEqual(0, area.S7RegNum);
-            Assert.AreEqual(0xff, area.S7BitOffet);
+            Assert.AreEqual(0xff, area.S7BitOffset);
 
             List<S7ModbusItem> back = new List<S7ModbusItem>();
             Assert.AreEqual(68, S7ModbusItem.FromArray(data, 8, ref back));
             Assert.AreEqual(2, back.Count);
             Assert.AreEqual(5, back[0].S7RegNum);
             Assert.AreEqual(0x123456u, back[0].S7Addr);
-            Assert.AreEqual(3, back[0].S7BitOffet);
+            Assert.AreEqual(3, back[0].S7BitOffset);
             Assert.AreEqual(300, back[0].ModbusStart);
             Assert.AreEqual(0, back[0].ModbusToS7);
             Assert.AreEqual(1, back[0].StateEnable);
@@ -145,10 +145,10 @@ namespace PriveLix.Tests
             Assert.AreEqual(77u, back[0].StateAddr);
             Assert.AreEqual(1, back[1].S7Reg);
             Assert.AreEqual(0, back[1].S7RegNum);
-            Assert.AreEqual(0xff, back[1].S7BitOffet);
+            Assert.AreEqual(0xff, back[1].S7BitOffset);
             Assert.AreEqual(0, back[1].StateEnable);
-            Assert.AreEqual(">>", back[0].GetDiretction());
-            Assert.AreEqual("<<", back[1].GetDiretction());
+            Assert.AreEqual(">>", back[0].GetDirection());
+            Assert.AreEqual("<<", back[1].GetDirection());
         }
 
         [Test]
@@ -169,7 +169,7 @@ namespace PriveLix.Tests
             Assert.AreEqual(3, back[0].ModbusReg);
             Assert.AreEqual(40, back[0].ModbusStart);
             Assert.AreEqual(0, back[0].ModbusId);
-            Assert.AreEqual(0xff, back[0].S7BitOffet);
+            Assert.AreEqual(0xff, back[0].S7BitOffset);
             Assert.AreEqual(5, back[1].S7RegNum);
             Assert.AreEqual(10u, back[1].S7Addr);
         }
