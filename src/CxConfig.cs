@@ -357,19 +357,19 @@ namespace PriveLix
         public int Modbus_count;
 
         public UInt32 X1Request;
-        public UInt32 X1Respose;
+        public UInt32 X1Response;
         public UInt32 X1Error;
 
         public UInt32 X2Request;
-        public UInt32 X2Respose;
+        public UInt32 X2Response;
         public UInt32 X2Error;
 
         public UInt32 TcpRequest;
-        public UInt32 TcpRespose;
+        public UInt32 TcpResponse;
         public UInt32 TcpError;
 
         public UInt32 ModbusRequest;
-        public UInt32 ModbusRespose;
+        public UInt32 ModbusResponse;
 
         public UInt32 RunningTime;
 
@@ -540,11 +540,11 @@ namespace PriveLix
             // Counters are 32-bit little-endian. The int produced by the shift into bit 31 may be
             // negative, but the cast keeps the same bits, e.g. FF FF FF FF gives 4294967295.
             info.X1Request = (UInt32)(array[47] | array[48] << 8 | array[49] << 16 | array[50] << 24);
-            info.X1Respose = (UInt32)(array[51] | array[52] << 8 | array[53] << 16 | array[54] << 24);
+            info.X1Response = (UInt32)(array[51] | array[52] << 8 | array[53] << 16 | array[54] << 24);
             info.X2Request = (UInt32)(array[59] | array[60] << 8 | array[61] << 16 | array[62] << 24);
-            info.X2Respose = (UInt32)(array[63] | array[64] << 8 | array[65] << 16 | array[66] << 24);
+            info.X2Response = (UInt32)(array[63] | array[64] << 8 | array[65] << 16 | array[66] << 24);
             info.TcpRequest = (UInt32)(array[74] | array[75] << 8 | array[76] << 16 | array[77] << 24);
-            info.TcpRespose = (UInt32)(array[78] | array[79] << 8 | array[80] << 16 | array[81] << 24);
+            info.TcpResponse = (UInt32)(array[78] | array[79] << 8 | array[80] << 16 | array[81] << 24);
             info.RunningTime = (UInt32)(array[86] | array[87] << 8 | array[88] << 16 | array[89] << 24);
             info.X1Error = (UInt32)(array[55] | array[56] << 8 | array[57] << 16 | array[58] << 24);
             info.X2Error = (UInt32)(array[67] | array[68] << 8 | array[69] << 16 | array[70] << 24);
@@ -581,16 +581,16 @@ namespace PriveLix
             X2_Stop_hand = 46,
 
             X1Request = 47,
-            X1Respose = 51,
+            X1Response = 51,
             X1Error = 55,
             X2Request = 59,
-            X2Respose = 63,
+            X2Response = 63,
             X2Error = 67,
             Tcp_count = 71,
             Etlan_count = 72,
             Modbus_count = 73,
             TcpRequest = 74,
-            TcpRespose = 78,
+            TcpResponse = 78,
             TcpError = 82,
             RunningTime = 86,
             Plcnumber = 90,

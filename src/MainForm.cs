@@ -165,10 +165,10 @@ namespace PriveLix
                     " 设定" + info.X1_Brate_hand + "," + info.X1_Data_hand + "," + info.X1_Parity_hand + "," + info.X1_Stop_hand +
                     "\r\nX2:自适应" + info.X2_Auto + " " + info.X2_Brate_real + "," + info.X2_Data_real + "," + info.X2_Parity_real + "," + info.X2_Stop_real +
                     " 设定" + info.X2_Brate_hand + "," + info.X2_Data_hand + "," + info.X2_Parity_hand + "," + info.X2_Stop_hand +
-                    "\r\nX1请求:" + info.X1Request + " 应答:" + info.X1Respose + " 错误:" + info.X1Error +
-                    "\r\nX2请求:" + info.X2Request + " 应答:" + info.X2Respose + " 错误:" + info.X2Error +
+                    "\r\nX1请求:" + info.X1Request + " 应答:" + info.X1Response + " 错误:" + info.X1Error +
+                    "\r\nX2请求:" + info.X2Request + " 应答:" + info.X2Response + " 错误:" + info.X2Error +
                     "\r\nTCP连接:" + info.Tcp_count + " Etlan:" + info.Etlan_count + " Modbus:" + info.Modbus_count +
-                    "\r\nTCP请求:" + info.TcpRequest + " 应答:" + info.TcpRespose + " 错误:" + info.TcpError +
+                    "\r\nTCP请求:" + info.TcpRequest + " 应答:" + info.TcpResponse + " 错误:" + info.TcpError +
                     "\r\n运行时间:" + info.RunningTime;
             }
             if (this.mGetDiacrisisModbusS7New)

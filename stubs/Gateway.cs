@@ -17,7 +17,7 @@ namespace PriveLix
         public byte[] mMapTable = new byte[60 * 1024];
         public byte[] mTagMemory = new byte[MainBase.MEM_RUN_MAX_SIZE];
         public uint mTcpRequest = 0;
-        public uint mTcpRespose = 0;
+        public uint mTcpResponse = 0;
         public int mLinks = 0;
         public string mDeviceName = "GW-SIM";
 
@@ -160,7 +160,7 @@ namespace PriveLix
                         mReply = this.Handle(mRequest);
                         if (mReply != null)
                         {
-                            this.mTcpRespose++;
+                            this.mTcpResponse++;
                         }
                     }
                     Console.WriteLine("请求 " + mRequest[3].ToString("X2") + " " + mRequest[4].ToString("X2") +
@@ -247,7 +247,7 @@ namespace PriveLix
                     else
                     {
                         this.mTcpRequest = 0;
-                        this.mTcpRespose = 0;
+                        this.mTcpResponse = 0;
                     }
                     return null;
                 case 0x3333:
@@ -301,7 +301,7 @@ namespace PriveLix
             Array.Copy(this.mConfig, 22, mFrame, 43, 4);
             mFrame[71] = (byte)this.mLinks;
             BitConverter.GetBytes(this.mTcpRequest).CopyTo(mFrame, 74);
-            BitConverter.GetBytes(this.mTcpRespose).CopyTo(mFrame, 78);
+            BitConverter.GetBytes(this.mTcpResponse).CopyTo(mFrame, 78);
             BitConverter.GetBytes((uint)(Environment.TickCount - this.mStartTime) / 1000).CopyTo(mFrame, 86);
             mFrame[90] = this.mConfig[26];
             mFrame[91] = this.mConfig[27];
